@@ -4,10 +4,10 @@ using System.Runtime.CompilerServices;
 
 namespace TSKITLib {
    /// <summary>
-   /// Dispatch-only COM interface embedded by type identity; the GUID must match the platform's
+   /// Dispatch-only COM interface of the platform's script object; the GUID must match the platform's
    /// registered interface or the cast from the script object fails.
    /// </summary>
-   [ComImport, TypeIdentifier, Guid("7CEEB700-D59E-11D3-8394-00C04F7BDF10"), InterfaceType( ComInterfaceType.InterfaceIsIDispatch)]
+   [ComImport, Guid("7CEEB700-D59E-11D3-8394-00C04F7BDF10"), InterfaceType( ComInterfaceType.InterfaceIsIDispatch)]
    public interface IEasyLanguageObject {
       /// <summary>
       /// DispId 22 selects the member at call time, so renumbering breaks it; the indexer is named
