@@ -69,6 +69,13 @@ namespace Tests
             // Unknown symbols pass through; one that leaves the DSI folder reads nothing.
             Assert.Equal(58, DSI.getDSI(m_elObj, "RUT", 990106));
             Assert.Equal(0, DSI.getDSI(m_elObj, "..", 990105));
+
+            // A failure that can't be logged, the log being held by another write, is skipped.
+            File.WriteAllText(dataFile("DSI/RUT/1998.csv"), "19980105,40\n\n");
+            using (File.Open(dataFile("JB_TradeStation_DSI.log"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.Equal(40, DSI.getDSI(m_elObj, "@RTY", 980105));
+            }
         }
 
         [Fact]

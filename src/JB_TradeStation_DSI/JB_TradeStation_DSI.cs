@@ -46,6 +46,7 @@ namespace JB_TradeStation_DSI
         private static int m_barCount = 0;
         private static int m_updCount = 0;
         private static IEasyLanguageObject m_elObj = null;
+        private static readonly HttpClient m_httpClient = new HttpClient();
 
         public static double getDSI(IEasyLanguageObject elObj, string symbol, int elDate)
         {
@@ -465,19 +466,17 @@ namespace JB_TradeStation_DSI
             {
                 if (isAllowed())
                 {
-                    if (!isUpdating())
+                    if (System.Threading.Interlocked.CompareExchange(ref m_updCount, 1, 0) == 0)
                     {
                         if (!isLocalUpdated(false))
                         {
-                            m_updCount++;
                             updateConfigFile();
 
                             updateSymbolsFile();
 
                             updateDSIFiles();
-
-                            m_updCount = 0;
                         }
+                        m_updCount = 0;
                     }
                 }
             }
@@ -610,7 +609,7 @@ namespace JB_TradeStation_DSI
         {
             Uri _uri = null;
             string safeURL = url;
-            HttpClient client = new HttpClient();
+            HttpClient client = m_httpClient;
 
             try
             {
@@ -681,6 +680,7 @@ namespace JB_TradeStation_DSI
             }
             catch (WebException ex)
             {
+                resp = ex.Response as HttpWebResponse;
                 if (resp == null)
                 {
                     validURL = false;
@@ -762,7 +762,7 @@ namespace JB_TradeStation_DSI
         {
             DateTime calendadDate = new DateTime(1900, 1, 1, 0, 0, 0);
             calendadDate = calendadDate.AddHours(((elObj[0] * 24) - 48));
-            return Convert.ToInt16(calendadDate.ToString("yyyyMMdd"));
+            return Convert.ToInt32(calendadDate.ToString("yyyyMMdd"));
         }
 
         private static int convertELDate(int elDate)
@@ -818,7 +818,7 @@ namespace JB_TradeStation_DSI
                         if (symbolLine.Contains(","))
                         {
                             string[] dataValues = symbolLine.Split(',');
-                            dsiSymbols.Add(dataValues[0].ToString().Trim().ToUpper(), dataValues[1].ToString().Trim().ToUpper());
+                            dsiSymbols[dataValues[0].ToString().Trim().ToUpper()] = dataValues[1].ToString().Trim().ToUpper();
                         }
                     }
                     csvReader.Close();
@@ -946,9 +946,9 @@ namespace JB_TradeStation_DSI
         private static IDictionary<int, double> readKeyValueCSV(string fileName)
         {
             IDictionary<int, double> returnData = new Dictionary<int, double>();
+            StreamReader csvReader = null;
             try
             {
-                StreamReader csvReader = null;
                 if (File.Exists(fileName))
                 {
                     csvReader = new StreamReader(File.OpenRead(fileName));
@@ -958,12 +958,18 @@ namespace JB_TradeStation_DSI
                         string[] dataValues = line.Split(',');
                         returnData.Add(Convert.ToInt32(dataValues[0]), Convert.ToDouble(dataValues[1]));
                     }
-                    csvReader.Close();
                 }
             }
             catch (Exception ex)
             {
                 logFile("readKeyValueCSV(" + fileName + ")", ex);
+            }
+            finally
+            {
+                if (csvReader != null)
+                {
+                    csvReader.Close();
+                }
             }
 
             return returnData;
@@ -995,7 +1001,10 @@ namespace JB_TradeStation_DSI
             }
             catch (Exception ex)
             {
-                logFile("writeFile(" + fileName  + ", " + data.GetType() + ", " + ((append) ? "append" : "overwrite") + ")", ex);
+                if (!fileName.Equals(m_logFile))
+                {
+                    logFile("writeFile(" + fileName  + ", " + data.GetType() + ", " + ((append) ? "append" : "overwrite") + ")", ex);
+                }
             }
         }
 
