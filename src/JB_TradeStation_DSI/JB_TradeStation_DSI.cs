@@ -609,7 +609,6 @@ namespace JB_TradeStation_DSI
         {
             Uri _uri = null;
             string safeURL = url;
-            HttpClient client = m_httpClient;
 
             try
             {
@@ -625,14 +624,12 @@ namespace JB_TradeStation_DSI
             }
             catch (AggregateException ae)
             {
-                Exception ex;
-                foreach (var e in ae.InnerExceptions)
+                foreach (Exception ex in ae.InnerExceptions)
                 {
-                    ex = e;
                     logFile(String.Format("getWebResponse({0}, {1})", safeURL, tokenize ? "true" : "false"), ex);
                 }
             }
-            return await client.GetStringAsync(_uri);
+            return await m_httpClient.GetStringAsync(_uri);
         }
 
         private static string fetchURL(string url, bool tokenize)
@@ -645,10 +642,8 @@ namespace JB_TradeStation_DSI
             }
             catch (AggregateException ae)
             {
-                Exception ex;
-                foreach (var e in ae.InnerExceptions)
+                foreach (Exception ex in ae.InnerExceptions)
                 {
-                    ex = e;
                     logFile(String.Format("fetchURL({0}, {1})", url, tokenize ? "true" : "false"), ex);
                 }
             }
@@ -818,7 +813,7 @@ namespace JB_TradeStation_DSI
                         if (symbolLine.Contains(","))
                         {
                             string[] dataValues = symbolLine.Split(',');
-                            dsiSymbols[dataValues[0].ToString().Trim().ToUpper()] = dataValues[1].ToString().Trim().ToUpper();
+                            dsiSymbols[dataValues[0].Trim().ToUpper()] = dataValues[1].Trim().ToUpper();
                         }
                     }
                     csvReader.Close();
