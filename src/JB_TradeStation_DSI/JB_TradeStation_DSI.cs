@@ -238,21 +238,21 @@ namespace JB_TradeStation_DSI
         {
             try
             {
-                int localDateTime = getLocalLastUpdate();
-                if (localDateTime == 0)
+                int localLastUpdate = getLocalLastUpdate();
+                if (localLastUpdate == 0)
                 {
                     return false;
                 }
 
                 if (checkServer)
                 {
-                    int serverDateTime = getServerLastUpdate();
-                    return ((localDateTime == serverDateTime));
+                    int serverLastUpdate = getServerLastUpdate();
+                    return ((localLastUpdate == serverLastUpdate));
                 }
                 else
                 {
                     DateTime lastModified = File.GetLastWriteTime(m_updatedFile).AddHours(12);
-                    DateTime localDate = Convert.ToDateTime(convertToDateTime(localDateTime));
+                    DateTime localDate = Convert.ToDateTime(convertToDateTime(localLastUpdate));
                     int marketClosedDays = Convert.ToInt32(Math.Abs((DateTime.UtcNow - localDate).TotalDays));
                     int allowedClosedDays = 1; 
 
@@ -282,7 +282,7 @@ namespace JB_TradeStation_DSI
                         case DayOfWeek.Friday:
                             if (Convert.ToInt32(DateTime.UtcNow.ToString("HH")) >= 21)
                             {
-                                if (localDateTime < Convert.ToInt32(DateTime.UtcNow.ToString("yyyyMMdd")))
+                                if (localLastUpdate < Convert.ToInt32(DateTime.UtcNow.ToString("yyyyMMdd")))
                                 {
                                     return false;
                                 }
@@ -755,9 +755,9 @@ namespace JB_TradeStation_DSI
 
         private static int getStandardDate(IEasyLanguageObject elObj)
         {
-            DateTime calendadDate = new DateTime(1900, 1, 1, 0, 0, 0);
-            calendadDate = calendadDate.AddHours(((elObj[0] * 24) - 48));
-            return Convert.ToInt32(calendadDate.ToString("yyyyMMdd"));
+            DateTime calendarDate = new DateTime(1900, 1, 1, 0, 0, 0);
+            calendarDate = calendarDate.AddHours(((elObj[0] * 24) - 48));
+            return Convert.ToInt32(calendarDate.ToString("yyyyMMdd"));
         }
 
         private static int convertELDate(int elDate)
@@ -886,18 +886,18 @@ namespace JB_TradeStation_DSI
         private static double readDSI(string elSymbol, int elDate)
         {
             double dsiValue = 0;
-            int marketDate = getELYear(elDate);
-            int curTime = convertELDate(elDate);
-            string csvFile = m_dataFolder + @"\DSI\" + m_dsiSymbol + @"\" + marketDate.ToString() + ".csv";
+            int year = getELYear(elDate);
+            int date = convertELDate(elDate);
+            string csvFile = m_dataFolder + @"\DSI\" + m_dsiSymbol + @"\" + year.ToString() + ".csv";
 
             if (isInDSIFolder(csvFile) && File.Exists(csvFile))
             {
                 try
                 {
                     IDictionary<int, double> existingDSIDict = readKeyValueCSV(csvFile);
-                    if (existingDSIDict.ContainsKey(curTime))
+                    if (existingDSIDict.ContainsKey(date))
                     {
-                        dsiValue = existingDSIDict[curTime];
+                        dsiValue = existingDSIDict[date];
                     }
                 }
                 catch (Exception ex)
